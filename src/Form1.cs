@@ -1,5 +1,3 @@
-using OpenQA.Selenium;
-
 namespace WetaxAutomation
 {
     public partial class Form1 : Form

@@ -22,7 +22,7 @@ namespace WetaxAutomation
     public static class VersionChecker
     {
         // ===== 버전 확인 URL =====
-        const string VersionJsonUrl =
+        static readonly string VersionJsonUrl = Environment.GetEnvironmentVariable("WETAX_VERSION_URL") ??
             "https://updates.example/taxtool-version/main/wetax_version.json";
 
         // 현재 앱 버전

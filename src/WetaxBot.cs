@@ -11,7 +11,8 @@ namespace WetaxAutomation
 {
     public class WetaxBot : IWetaxBotService, IDisposable
     {
-        private const string URL_YANGSODO = "https://www.wetax.go.kr/etr/lit/b0703/B070302M01.do";
+        private static readonly string SITE_URL = Environment.GetEnvironmentVariable("WETAX_SITE_URL") ?? "https://www.wetax.go.kr";
+        private static readonly string URL_YANGSODO = SITE_URL + "/etr/lit/b0703/B070302M01.do";
 
         private IWebDriver _driver = null!;
         private string _mainWindowHandle = null!;
@@ -90,7 +91,7 @@ namespace WetaxAutomation
                 }
                 catch (Exception) { } // CDP 명령 실패 시 무시
 
-                _driver.Navigate().GoToUrl("https://www.wetax.go.kr/login.do");
+                _driver.Navigate().GoToUrl(SITE_URL + "/login.do");
             }
         }
 
