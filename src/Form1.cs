@@ -276,6 +276,7 @@ namespace WetaxAutomation
         internal void NotifyErrorOccurred()
         {
             lnkErrorLog.LinkColor = Form1Design.ErrorRed;
+            lnkErrorLog.Visible   = true;
         }
 
         private async void btnSendLog_Click(object sender, EventArgs e)
