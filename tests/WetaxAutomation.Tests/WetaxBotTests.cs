@@ -81,7 +81,7 @@ namespace WetaxAutomation.Tests
         }
 
         [Fact]
-        public void PauseHoldsTheBatchUntilResumeAndStopEndsItAfterTheCurrentRow()
+        public async Task PauseHoldsTheBatchUntilResumeAndStopEndsItAfterTheCurrentRow()
         {
             int done = 0;
             _bot.Invoke_Status = msg =>
@@ -97,7 +97,7 @@ namespace WetaxAutomation.Tests
             Assert.True(_bot.IsPaused);
 
             _bot.Resume();
-            Assert.True(run.Wait(60000));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(60000)));
             Assert.Equal(2, done);
             Assert.Equal(new[] { "홍길동", "김철" }, _bot.Session.Results.Select(r => r.Name));
             Assert.DoesNotContain(_bot.Session.Results, r => r.IsFailure);
