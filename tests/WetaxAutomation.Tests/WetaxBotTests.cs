@@ -25,6 +25,7 @@ namespace WetaxAutomation.Tests
             _driver = StandIn.Private<IWebDriver>(_bot, "_driver");
             _driver.FindElement(By.Id("userId")).SendKeys("tester");
             _driver.FindElement(By.Id("btnLogin")).Click();
+            Assert.True(SpinWait.SpinUntil(() => _driver.PageSource.Contains("로그인되었습니다"), 10000));
             _bot.GoToYangsodoPage(_log.Add);
         }
 
