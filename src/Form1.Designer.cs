@@ -6,8 +6,15 @@ namespace WetaxAutomation
     {
         private System.ComponentModel.IContainer components = null;
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern uint SetThreadExecutionState(uint esFlags);
+        [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "SetThreadExecutionState")]
+        private static extern uint SetThreadExecutionStateNative(uint esFlags);
+
+        // Mono(리눅스)에는 kernel32의 절전 방지가 없다 — 그때는 절전 방지 없이 진행
+        private static uint SetThreadExecutionState(uint esFlags)
+        {
+            try { return SetThreadExecutionStateNative(esFlags); }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return 0; }
+        }
         private const uint ES_CONTINUOUS       = 0x80000000;
         private const uint ES_SYSTEM_REQUIRED  = 0x00000001;
         private const uint ES_DISPLAY_REQUIRED = 0x00000002;

@@ -39,15 +39,24 @@ namespace WetaxAutomation.Tests
             BitConverter.ToString(System.Text.Encoding.BigEndianUnicode.GetBytes(text)).Replace("-", "");
 
         [Fact]
-        public void BatchSavesEachFilingsDocumentsOnBothPages()
+        public void BatchFromTheMainWindowSavesEachFilingsDocumentsOnBothPages()
         {
-            var progress = new List<(int, int)>();
-            _bot.ProcessYangsodoTax(_log.Add, (c, t) => progress.Add((c, t)));
+            string sessionLog = Path.Combine(_saveBase, "20261213_wetax_log.txt");
+            using var form = new Form1("", 0, _bot, new LogService(sessionLog));
+            form.Show();
+            StandIn.Private<RoundedButton>(form, "btnDownloadDocs").PerformClick();
+            var until = DateTime.Now.AddMinutes(5);
+            while (StandIn.Private<bool>(form, "_isProcessing") && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
 
-            var session = _bot.Session;
-            Assert.Equal((12, 11, 0, 1), (session.Results.Count, session.SuccessCount, session.FailCount, session.NoBtnCount));
-            Assert.Equal("이영희", Assert.Single(session.NoBtnRows).Name);
-            Assert.Equal((12, 12), progress.Last());
+            Assert.Equal("총 12건 중  완료 11건  /  실패 0건  /  버튼없음 1건", StandIn.Private<Label>(form, "lblFailTitle").Text);
+            Assert.Equal(new[] { "[버튼없음]  이영희" }, StandIn.Private<ListBox>(form, "lstFailed").Items.Cast<string>());
+            Assert.Equal("12 / 12", StandIn.Private<Label>(form, "lblProgress").Text);
+            Assert.Contains("[12] 한가인 완료", StandIn.Private<ListBox>(form, "lstStatus").Items.Cast<string>());
+            Assert.Contains("[결과] 완료 11건 / 실패 0건 / 버튼없음 1건 / 전체 12건", File.ReadAllText(sessionLog));
 
             foreach (var line in File.ReadAllLines(Path.Combine(StandIn.Stubs, "filings.csv")).Skip(1))
             {
