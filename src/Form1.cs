@@ -23,7 +23,7 @@ namespace WetaxAutomation
             ErrorLogger.CleanOldFiles(Application.StartupPath, "*_log.txt", 30);
 
             string logFile = System.IO.Path.Combine(Application.StartupPath,
-                                   $"{DateTime.Now:yyyyMMdd}_wetax_log.txt");
+                                   $"{DateTime.Now:yyyyMMdd_HHmmss}_wetax_log.txt");
 
             _logger = logger ?? new LogService(logFile);
             _bot    = bot    ?? new WetaxBot(_settings);

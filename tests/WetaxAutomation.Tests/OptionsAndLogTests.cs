@@ -1,9 +1,12 @@
+using System.Reflection;
+
 namespace WetaxAutomation.Tests
 {
     /// <summary>
     /// 옵션 (settings.json beside the exe), 기록보기 (session logs) and the error log with its
     /// rotation, clean-up, delete and 로그 전송 to the Telegram stand-in.
     /// </summary>
+    [Collection(nameof(StandIn))]
     public class OptionsAndLogTests : IDisposable
     {
         private static readonly string ExeFolder = AppDomain.CurrentDomain.BaseDirectory;
@@ -11,7 +14,6 @@ namespace WetaxAutomation.Tests
 
         public OptionsAndLogTests()
         {
-            StandIn.Start();
             File.Delete(Path.Combine(ExeFolder, "settings.json"));
             ErrorLogger.DeleteAllLogs();
         }
@@ -47,20 +49,28 @@ namespace WetaxAutomation.Tests
         }
 
         [Fact]
-        public void LogViewerListsSessionsNewestFirstWithTheirLastResult()
+        public void LogViewerListsEachStartsSessionNewestFirstWithItsLastResult()
         {
             using (var empty = new FormLogViewer(_folder))
                 Assert.Equal(new[] { "기록 없음" }, Sessions(empty));
 
-            var older = new LogService(Path.Combine(_folder, "20261201_wetax_log.txt"));
-            older.Log("[결과] 완료 1건 / 실패 1건 / 버튼없음 0건 / 전체 2건");
-            older.Log("[결과] 완료 2건 / 실패 0건 / 버튼없음 0건 / 전체 2건");
-            new LogService(Path.Combine(_folder, "20261205_wetax_log.txt")).Log("[시작] WetaxAuto v1.0");
-            File.WriteAllText(Path.Combine(_folder, "error_log.txt"), "not a session");
+            foreach (bool noButton in new[] { true, false })
+            {
+                var bot = new WetaxBot(new AppSettings { SaveBaseFolder = _folder });
+                var row = bot.Session.StartRow(1, "홍길동");
+                using var form = new Form1("", 0, bot);
+                var showResult = form.GetType().GetMethod("ShowSessionResult", BindingFlags.NonPublic | BindingFlags.Instance);
+                showResult.Invoke(form, null);   // 실패 1건, then this start's last result
+                (row.NoButton, row.Ok신고서, row.Ok납부서) = (noButton, !noButton, !noButton);
+                showResult.Invoke(form, null);
+                Thread.Sleep(1100);
+            }
 
-            using var viewer = new FormLogViewer(_folder);
-            Assert.Equal(new[] { "12-05", "12-01  |  완료 2건 / 실패 0건 / 버튼없음 0건 / 전체 2건" }, Sessions(viewer));
-            Assert.EndsWith("[시작] WetaxAuto v1.0\n", StandIn.Private<RichTextBox>(viewer, "txtContent").Text.Replace("\r", ""));
+            using var viewer = new FormLogViewer(Application.StartupPath);
+            string today = DateTime.Now.ToString("MM-dd");
+            Assert.Equal(new[] { today + "  |  완료 1건 / 실패 0건 / 버튼없음 0건 / 전체 1건",
+                                 today + "  |  완료 0건 / 실패 0건 / 버튼없음 1건 / 전체 1건" }, Sessions(viewer));
+            Assert.EndsWith("[결과] 완료 1건 / 실패 0건 / 버튼없음 0건 / 전체 1건\n", StandIn.Private<RichTextBox>(viewer, "txtContent").Text.Replace("\r", ""));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -11,6 +12,13 @@ namespace WetaxAutomation.Tests
     /// Starts stubs/standin.py once for the test run, on a free port with a manifest and inbox of its
     /// own, and points the program's settings (WETAX_*) at it before any test touches them.
     /// </summary>
+    [CollectionDefinition(nameof(StandIn))]
+    public class StandInRun : ICollectionFixture<StandInRun>, IDisposable
+    {
+        public StandInRun() => StandIn.Start();
+        public void Dispose() { try { StandIn.Process.Kill(); } catch { } }
+    }
+
     internal static class StandIn
     {
         public const string Token = "test-token";
@@ -18,9 +26,16 @@ namespace WetaxAutomation.Tests
         public static readonly string Inbox = Path.Combine(Path.GetTempPath(), $"wetax_inbox_{Process.GetCurrentProcess().Id}");
         public static readonly string Stubs;
         public static readonly string Url;
+        public static readonly Process Process;
+
+        // Mono reads Application.StartupPath from the command line, here the SDK's test host folder;
+        // point it at this folder, beside the program, where WetaxAuto.exe finds it.
+        [DllImport("__Internal")]
+        private static extern int mono_runtime_set_main_args(int argc, string[] argv);
 
         static StandIn()
         {
+            mono_runtime_set_main_args(1, new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WetaxAuto.exe") });
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "stubs", "standin.py"))) dir = dir.Parent;
             Stubs = Path.Combine(dir.FullName, "stubs");
@@ -31,11 +46,10 @@ namespace WetaxAutomation.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var stub = Process.Start(new ProcessStartInfo("python3",
+            Process = Process.Start(new ProcessStartInfo("python3",
                 $"\"{Stubs}/standin.py\" --port {port} --manifest \"{Manifest}\" --inbox \"{Inbox}\" --token {Token}")
             { UseShellExecute = false, RedirectStandardOutput = true });
-            stub.StandardOutput.ReadLine();   // "listening" — the port is open
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { stub.Kill(); } catch { } };
+            Process.StandardOutput.ReadLine();   // "listening" — the port is open
 
             Url = $"http://127.0.0.1:{port}";
             Environment.SetEnvironmentVariable("WETAX_VERSION_URL", Url + "/wetax_version.json");

@@ -6,13 +6,13 @@ namespace WetaxAutomation.Tests
     /// The start: the version check against the stand-in's manifest, then license.dat, then Form1.
     /// No test makes a licence for this PC.
     /// </summary>
+    [Collection(nameof(StandIn))]
     public class StartTests : IDisposable
     {
         private static readonly string Cache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "version_cache.dat");
 
         public StartTests()
         {
-            StandIn.Start();
             File.Delete(Cache);
         }
 

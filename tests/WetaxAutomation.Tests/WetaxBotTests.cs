@@ -6,6 +6,7 @@ namespace WetaxAutomation.Tests
     /// WetaxBot driving Chromium against the stand-in tax site (stubs/filings.csv), logged in and
     /// on the 양도소득분 list page as a user would be before 일괄 다운로드.
     /// </summary>
+    [Collection(nameof(StandIn))]
     public class WetaxBotTests : IDisposable
     {
         private readonly string _saveBase = Path.Combine(Path.GetTempPath(), "wetax_save_" + Guid.NewGuid().ToString("N"));
@@ -15,7 +16,6 @@ namespace WetaxAutomation.Tests
 
         public WetaxBotTests()
         {
-            StandIn.Start();
             _bot = new WetaxBot(new AppSettings
             {
                 SaveBaseFolder = _saveBase, DelayPageLoad = 500, DelayPopupOpen = 3000,
