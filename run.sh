@@ -3,7 +3,8 @@
 # display is set, as an ordinary user (Chromium refuses root without --no-sandbox).
 #   bash run.sh test    build, then run every test (the tests start stubs/standin.py themselves)
 #   bash run.sh start   start stubs/standin.py, point the program's settings at it, start the program
-# As root it copies the checkout to that user's home (user: $WETAX_USER, default wetax) and runs there.
+# As root it copies the checkout to that user's home (user: $WETAX_USER, default wetax) and runs there;
+# what the program keeps beside its exe (logs, settings.json) stays from one start to the next.
 set -euo pipefail
 cd "$(dirname "$0")"
 mode=${1:-start}
@@ -12,7 +13,7 @@ if [ "$(id -u)" = 0 ]; then
   user=${WETAX_USER:-wetax}
   id "$user" >/dev/null 2>&1 || useradd -m "$user"
   home=$(getent passwd "$user" | cut -d: -f6)
-  rm -rf "$home/WetaxAuto" && mkdir -p "$home/WetaxAuto"
+  mkdir -p "$home/WetaxAuto"
   tar --exclude=./.git --exclude=bin --exclude=obj -cf - . | tar -xf - -C "$home/WetaxAuto"
   chown -R "$user:" "$home/WetaxAuto"
   exec runuser -u "$user" -- env HOME="$home" DISPLAY="${DISPLAY:-}" PATH=/usr/local/bin:/usr/bin:/bin \
