@@ -171,9 +171,9 @@ namespace WetaxAutomation
                 }
                 finally
                 {
-                    SetThreadExecutionState(ES_CONTINUOUS);
                     SafeInvoke(() =>
                     {
+                        SetThreadExecutionState(ES_CONTINUOUS);
                         _isProcessing = false;
                         SetStopButton(paused: false, enabled: false);
                         btnAbort.Enabled = false;
@@ -439,7 +439,10 @@ namespace WetaxAutomation
 
                 _bot.RequestStop();
                 for (int i = 0; i < 20 && _isProcessing; i++)
+                {
+                    Application.DoEvents();
                     System.Threading.Thread.Sleep(100);
+                }
             }
 
             _bot.Invoke_UI                = null;

@@ -296,7 +296,7 @@ namespace WetaxAutomation
             else
             {
                 log?.Invoke($"  │ [{name}] 신고서 버튼 없음 → 스킵");
-                ok신고서 = true;
+                ok신고서 = napbuseoOc != null;
             }
             if (rowResult != null) rowResult.Ok신고서 = ok신고서;
 
@@ -331,7 +331,7 @@ namespace WetaxAutomation
             else
             {
                 log?.Invoke($"  │ [{name}] 납부서 없음 → 스킵");
-                ok납부서 = true;
+                ok납부서 = singoseoLink != null;
             }
             if (rowResult != null) rowResult.Ok납부서 = ok납부서;
         }

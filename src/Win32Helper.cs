@@ -198,9 +198,9 @@ namespace WetaxAutomation
                 var sb = new StringBuilder(256);
                 GetWindowText(hwnd, sb, 256);
                 string txt = sb.ToString();
-                // The raw caption keeps the '&' mnemonic marker, so "&Save" is listed next to
-                // "Save".
-                if (txt == "저장(S)" || txt == "저장" || txt == "&Save" || txt == "Save")
+                // The raw caption keeps the '&' mnemonic marker, so "저장(&S)" and "&Save" are listed
+                // next to "저장(S)" and "Save".
+                if (txt == "저장(&S)" || txt == "저장(S)" || txt == "저장" || txt == "&Save" || txt == "Save")
                 {
                     found = hwnd;
                     return false; // 중단
