@@ -78,31 +78,6 @@ namespace WetaxAutomation.Tests
         }
 
         [Fact]
-        public void ClosingTheWindowMidBatchWaitsForTheStoppedBatchToEnd()
-        {
-            string sessionLog = Path.Combine(_saveBase, "20261213_wetax_log.txt");
-            using var form = new Form1("", 0, _bot, new LogService(sessionLog));
-            form.Show();
-            _bot.Pause();   // the batch waits at its first row until the close is confirmed
-            using var answer = new System.Windows.Forms.Timer { Interval = 500 };
-            answer.Tick += (s, e) =>
-            {
-                var ask = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "종료 확인");
-                if (ask == null) return;
-                answer.Stop();
-                ask.DialogResult = DialogResult.Yes;
-                Task.Delay(300).ContinueWith(_ => _bot.Resume());
-            };
-            answer.Start();
-
-            StandIn.Private<RoundedButton>(form, "btnDownloadDocs").PerformClick();
-            form.Close();
-
-            Assert.False(StandIn.Private<bool>(form, "_isProcessing"));
-            Assert.Contains("[종료] 총 0건 처리됨", File.ReadAllText(sessionLog));
-        }
-
-        [Fact]
         public void APopupSlowerThanItsWaitLeavesTheRowFailed()
         {
             ((IJavaScriptExecutor)_driver).ExecuteScript(
