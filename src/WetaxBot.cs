@@ -1240,7 +1240,6 @@ namespace WetaxAutomation
             if (_driver == null) throw new InvalidOperationException("브라우저가 열려있지 않습니다.");
 
             _stopRequested = false;
-            Action<string>? invokeUI     = Invoke_UI;
             Action<string>? invokeStatus = Invoke_Status;
             Action?         invokeError  = Invoke_Error;
             Action?         invokeTrial  = Invoke_TrialLimitReached;
