@@ -154,7 +154,7 @@ namespace WetaxAutomation
         /// <summary>
         /// 파일명 입력(Edit) 컨트롤 핸들 검색
         /// </summary>
-        private static nint FindFilenameEdit(IntPtr dlgHwnd, Action<string>? log)
+        private static IntPtr FindFilenameEdit(IntPtr dlgHwnd, Action<string>? log)
         {
             IntPtr found = IntPtr.Zero;
             // The enumeration covers all descendants and stops at the first plain Edit, or at the
@@ -188,7 +188,7 @@ namespace WetaxAutomation
         }
 
         /// <summary>저장 버튼(저장(S) / Save) 핸들 검색</summary>
-        private static nint FindSaveButton(IntPtr dlgHwnd, Action<string>? log)
+        private static IntPtr FindSaveButton(IntPtr dlgHwnd, Action<string>? log)
         {
             IntPtr found = IntPtr.Zero;
             // Matches on the control's visible text, so only the listed languages are found. The
