@@ -12,13 +12,6 @@ namespace WetaxAutomation.Tests
     /// Starts stubs/standin.py once for the test run, on a free port with a manifest and inbox of its
     /// own, and points the program's settings (WETAX_*) at it before any test touches them.
     /// </summary>
-    [CollectionDefinition(nameof(StandIn))]
-    public class StandInRun : ICollectionFixture<StandInRun>, IDisposable
-    {
-        public StandInRun() => StandIn.Start();
-        public void Dispose() { try { StandIn.Process.Kill(); } catch { } }
-    }
-
     internal static class StandIn
     {
         public const string Token = "test-token";
@@ -66,5 +59,15 @@ namespace WetaxAutomation.Tests
         // A private member of the program's own classes (a control, the browser driver).
         public static T Private<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+    }
+
+    /// <summary>
+    /// Shared by the test classes: starts the stand-in before their first test and ends it after their last.
+    /// </summary>
+    [CollectionDefinition(nameof(StandIn))]
+    public class StandInRun : ICollectionFixture<StandInRun>, IDisposable
+    {
+        public StandInRun() => StandIn.Start();
+        public void Dispose() { try { StandIn.Process.Kill(); } catch { } }
     }
 }
