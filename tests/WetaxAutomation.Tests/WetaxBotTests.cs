@@ -82,7 +82,7 @@ namespace WetaxAutomation.Tests
         {
             ((IJavaScriptExecutor)_driver).ExecuteScript(
                 "var show = showPopup; showPopup = function (a, id, napbu, ev) { ev.stopPropagation();" +
-                " setTimeout(function () { show(a, id, napbu, { stopPropagation: function () {} }); }, 5000); };");
+                " setTimeout(function () { show(a, id, napbu, { stopPropagation: function () {} }); }, 600000); };");
             _bot.TrialLimit = 1;
 
             _bot.ProcessYangsodoTax(_log.Add, null);
